@@ -130,6 +130,8 @@ public static class Installer
         File.Move(current, backup);
         try { File.Move(newExe, current); }
         catch { File.Move(backup, current); throw; }
+        // Off Windows a download has no run bit: the new file takes the mode of the one it replaces.
+        if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(current, File.GetUnixFileMode(backup));
         if (IsInstalled) Register();
         Process.Start(new ProcessStartInfo(current)
         {

@@ -49,7 +49,7 @@ public partial class MainWindow : Window
 
         TitleBar.PointerPressed += (_, e) =>
         {
-            if (e.GetCurrentPoint(this).Properties.IsLeftButtonPressed)
+            if (e.GetCurrentPoint(this).Properties.IsLeftButtonPressed && !LangBox.IsPointerOver)
                 BeginMoveDrag(e);
         };
         MinBtn.Click += (_, _) => WindowState = WindowState.Minimized;
@@ -90,8 +90,8 @@ public partial class MainWindow : Window
         LangBox.Items.Clear();
         foreach (var (id, label) in Strings.Languages)
             LangBox.Items.Add(new ComboBoxItem { Content = label, Tag = id });
-        int idx = Strings.Languages.FindIndex(l => l.id == settings.Language);
-        if (idx < 0) idx = Math.Max(0, Strings.Languages.FindIndex(l => l.id == "en"));
+        int idx = Strings.Languages.FindIndex(l => l.code == settings.Language);
+        if (idx < 0) idx = Math.Max(0, Strings.Languages.FindIndex(l => l.code == "en"));
         LangBox.SelectedIndex = idx;
         fillingLangs = false;
     }
