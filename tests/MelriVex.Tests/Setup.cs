@@ -20,7 +20,8 @@ namespace MelriVex.Tests;
 public static class Setup
 {
     public static readonly string Repo = FindRepo();
-    public static string OpenerLog => Path.Combine(Path.GetTempPath(), $"mvx-open-{Environment.ProcessId}.log");
+    private static readonly string Root = Path.Combine(Path.GetTempPath(), $"mvx-{Environment.ProcessId}");
+    public static string OpenerLog => Path.Combine(Root, "opener.log");
 
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 
@@ -32,6 +33,7 @@ public static class Setup
         Environment.SetEnvironmentVariable("LANG", "en_US.UTF-8");
         Environment.SetEnvironmentVariable("XDG_OPEN_LOG", OpenerLog);
         Environment.SetEnvironmentVariable("PATH", Path.Combine(Repo, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH"));
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(Root, true); } catch (IOException) { } };
     }
 
     private static string FindRepo()
@@ -43,7 +45,7 @@ public static class Setup
 
     public static string Temp()
     {
-        var d = Path.Combine(Path.GetTempPath(), "mvx-" + Guid.NewGuid().ToString("N"));
+        var d = Path.Combine(Root, Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(d);
         return d;
     }

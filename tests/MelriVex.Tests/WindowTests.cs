@@ -16,6 +16,15 @@ public class WindowTests
         return w;
     }
 
+    /// <summary>Serves <paramref name="root"/>; a fresh start whose game folder holds <paramref name="game"/>.</summary>
+    private static async Task<StubServer> Serve(string root, params (string path, string text)[] game)
+    {
+        var s = await StubServer.Start(root);
+        Fresh(Config(s));
+        foreach (var (path, text) in game) Write(GameDir, path, text);
+        return s;
+    }
+
     private static void Click(MainWindow w, string button) => w.Get<Button>(button).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
     private static object? Play(MainWindow w) => w.Get<Button>("PlayBtn").Content;
 
@@ -24,8 +33,7 @@ public class WindowTests
     {
         var root = Temp();
         Publish(root, ("Bin/Microvolts.exe", "exit 0"), ("Data/a.txt", "data"));
-        await using var s = await StubServer.Start(root);
-        Fresh(Config(s));
+        await using var s = await Serve(root);
         var w = Open();
         await Until(() => w.Status() == "Game not installed yet (10 B)" && w.Get<TextBlock>("ServerText").Text == "Server online");
         Assert.Equal("INSTALL", Play(w));
@@ -54,8 +62,7 @@ public class WindowTests
     {
         var root = Temp();
         var m = Publish(root, ("Bin/Microvolts.exe", "exit 0"), ("Data/a.txt", "data"), ("Data/b.txt", "more"));
-        await using var s = await StubServer.Start(root);
-        Fresh(Config(s));
+        await using var s = await Serve(root);
         var w = Open();
         await Until(() => Play(w) as string == "INSTALL");
         Click(w, "PlayBtn");
@@ -78,10 +85,7 @@ public class WindowTests
     {
         var root = Temp();
         Publish(root, ("Bin/Microvolts.exe", "exit 0"), ("Data/a.txt", "new data"));
-        await using var s = await StubServer.Start(root);
-        Fresh(Config(s));
-        Write(GameDir, "Bin/Microvolts.exe", "exit 0");
-        Write(GameDir, "Data/a.txt", "old");
+        await using var s = await Serve(root, ("Bin/Microvolts.exe", "exit 0"), ("Data/a.txt", "old"));
         var w = Open();
         await Until(() => w.Status() == "Ready to play");
         Assert.Equal("new data", File.ReadAllText(Path.Combine(GameDir, "Data", "a.txt")));
@@ -94,8 +98,7 @@ public class WindowTests
         var root = Temp();
         var m = Publish(root, ("Bin/Microvolts.exe", "exit 0"));
         Write(root, $"client/files/{m.files[0].sha256}.lzma", "exit 1");
-        await using var s = await StubServer.Start(root);
-        Fresh(Config(s));
+        await using var s = await Serve(root);
         var w = Open();
         await Until(() => Play(w) as string == "INSTALL");
         Click(w, "PlayBtn");
@@ -110,9 +113,7 @@ public class WindowTests
         const string game = "pwd > played.txt; sleep 1";
         var root = Temp();
         Publish(root, ("Bin/Microvolts.exe", game));
-        await using var s = await StubServer.Start(root);
-        Fresh(Config(s));
-        Write(GameDir, "Bin/Microvolts.exe", game);
+        await using var s = await Serve(root, ("Bin/Microvolts.exe", game));
         var w = Open();
         await Until(() => w.Status() == "Ready to play");
         Click(w, "PlayBtn");
@@ -129,9 +130,7 @@ public class WindowTests
     {
         var root = Temp();
         Publish(root, ("Data/a.txt", "a"));
-        await using var s = await StubServer.Start(root);
-        Fresh(Config(s));
-        Write(GameDir, "Data/a.txt", "a");
+        await using var s = await Serve(root, ("Data/a.txt", "a"));
         var w = Open();
         await Until(() => w.Status() == "Ready to play");
         Click(w, "PlayBtn");
@@ -164,9 +163,8 @@ public class WindowTests
         var languages = Strings.Languages;
         ComboBoxItem? Item(MainWindow w, string code) => w.Get<ComboBox>("LangBox").Items.OfType<ComboBoxItem>().FirstOrDefault(i => i.Tag as string == code);
 
-        await using (var s = await StubServer.Start(root))
+        await using (var s = await Serve(root))
         {
-            Fresh(Config(s));
             var w = Open();
             await Until(() => Item(w, "fr") != null && Play(w) as string == "INSTALL");
             Assert.DoesNotContain(s.Requests, r => r.Contains("/lang/f1"));
@@ -198,8 +196,7 @@ public class WindowTests
             text = new() { ["en"] = "English only" },
         });
         Write(root, "client/news.json", JsonSerializer.Serialize(news));
-        await using var s = await StubServer.Start(root);
-        Fresh(Config(s));
+        await using var s = await Serve(root);
         Write(Environment.GetEnvironmentVariable("XDG_CONFIG_HOME")!, "MelriVex/settings.json", """{"Language":"de"}""");
         var w = Open();
         var list = w.Get<StackPanel>("NewsList");
