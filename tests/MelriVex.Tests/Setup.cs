@@ -74,7 +74,7 @@ public static class Setup
     }
 
     public static LauncherConfig Config(StubServer s) =>
-        new() { BaseUrl = s.BaseUrl, AuthHost = "127.0.0.1", AuthPort = s.LoginPort, AccessKey = "test-key", WebsiteUrl = "https://site.example/" };
+        new() { BaseUrl = s.BaseUrl, AuthHost = "127.0.0.1", AuthPort = s.LoginPort, AccessKey = "test-key" };
 
     /// <summary>A fresh start: no settings, caches or game; launcher.json beside the test assembly.</summary>
     public static void Fresh(LauncherConfig cfg)
