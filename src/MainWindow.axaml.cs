@@ -279,8 +279,8 @@ public partial class MainWindow : Window
                 SetStatus("selfUpdate", info.version);
             });
             await updater.DownloadFile(info.path, tmp, prog, cts.Token);
-            if (!string.IsNullOrEmpty(info.sha256)
-                && !string.Equals(Installer.Hash(tmp), info.sha256, StringComparison.OrdinalIgnoreCase))
+            if (string.IsNullOrEmpty(info.sha256)
+                || !string.Equals(Installer.Hash(tmp), info.sha256, StringComparison.OrdinalIgnoreCase))
             {
                 File.Delete(tmp);
                 SetStatus("ready");

@@ -54,8 +54,9 @@ public class InstallTests
 
     [Theory]
     [InlineData("9.9.9", "0000")]
+    [InlineData("9.9.9", "")]
     [InlineData("0.0.1", null)]
-    public async Task A_wrong_hash_or_an_older_version_leaves_the_launcher_and_the_check_goes_on(string version, string? sha256)
+    public async Task A_wrong_or_missing_hash_or_an_older_version_leaves_the_launcher_and_the_check_goes_on(string version, string? sha256)
     {
         var root = Temp();
         Publish(root, ("Bin/Microvolts.exe", "exit 0"));
