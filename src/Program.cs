@@ -19,11 +19,11 @@ internal class Program
             return;
 
         Installer.DeleteOldVersions();
-        int selfIdx = Array.IndexOf(args, "--installed");
+        int installedIdx = Array.IndexOf(args, "--installed");
         // The path after --installed is cleaned up off the UI thread.
-        if (selfIdx >= 0 && selfIdx + 1 < args.Length)
+        if (installedIdx >= 0 && installedIdx + 1 < args.Length)
         {
-            string orig = args[selfIdx + 1];
+            string orig = args[installedIdx + 1];
             System.Threading.Tasks.Task.Run(() => Installer.CleanupDownloaded(orig));
         }
 

@@ -308,7 +308,7 @@ public class Updater
         var stateLock = new object();
 
         // Pro Datei: Ende fortsetzen oder komplett laden, Hash prüfen und im Cache vermerken.
-        async Task File_(ManifestFile f)
+        async Task DownloadOne(ManifestFile f)
         {
             var local = LocalPath(gameDir, f.path);
             Directory.CreateDirectory(Path.GetDirectoryName(local)!);
@@ -376,7 +376,7 @@ public class Updater
         {
             // All tasks are created at once and throttled by the semaphore. WhenAll waits for
             // every task and rethrows the first failure.
-            var tasks = files.Select(async f => { await sem.WaitAsync(ct); try { await File_(f); } finally { sem.Release(); } }).ToList();
+            var tasks = files.Select(async f => { await sem.WaitAsync(ct); try { await DownloadOne(f); } finally { sem.Release(); } }).ToList();
             await Task.WhenAll(tasks);
         }
         finally
