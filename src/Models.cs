@@ -42,7 +42,7 @@ public class LocalState
 public class CachedFile
 {
     public long size { get; set; }
-    public long mtime { get; set; }   // Unix seconds
+    public long mtime { get; set; }   // LastWriteTimeUtc ticks
     public string sha256 { get; set; }
 }
 
